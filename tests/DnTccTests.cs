@@ -141,6 +141,22 @@ namespace DnTcc.Tests
     }
 
     /// <summary>
+    /// A handler that sets CmdExit stops the run, sees the running State, and keeps its CmdExit.
+    /// </summary>
+    [Fact]
+    public void CmdExitFromHandlerAbortsTheRun()
+    {
+      DNCMDEXEC DnCmdExec = NewExec(9);
+      List<DNCMDSTAT> States = new List<DNCMDSTAT>();
+
+      DnCmdExec.Message = (Out, Msg) => { States.Add(DnCmdExec.State); DnCmdExec.CmdExit = 1; };
+      Assert.NotEqual(0, Tcc.DnTcc_Execute("CTRL1", "USB0", Folder, 1000, "", DnCmdExec));
+
+      Assert.Equal(DNCMDSTAT.DNCMDSTAT_RUNNING, Assert.Single(States));
+      Assert.Equal((DNCMDSTAT.DNCMDSTAT_ABORTED, 1u), (DnCmdExec.State, DnCmdExec.CmdExit));
+    }
+
+    /// <summary>
     /// Messages above MaxLevel are not sent.
     /// </summary>
     [Fact]

@@ -151,24 +151,24 @@ namespace DnTcc
       CmdExec.CmdExit = DnCmdExec.CmdExit;
 
       // C# TCC Control structure
-      OutCtrl.CmdExec_cs = CmdExec;
       OutCtrl.DnCmdExec = DnCmdExec;
       // A Normal handle keeps OutCtrl alive without pinning it; the native side only gets back the
       // handle value, never the object's address.
       GCHandle gch = GCHandle.Alloc(OutCtrl, GCHandleType.Normal);
       CmdExec.Out_cs = GCHandle.ToIntPtr(gch);
       CmdExec.Ctrl_cs = GCHandle.ToIntPtr(gch);
+      OutCtrl.CmdExec_cs = CmdExec;
 
       // Execute
       if (IntPtr.Size == 4)
       {
         // 32-bits library
-        Return = TccDll.Tcc_Execute(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref CmdExec);
+        Return = TccDll.Tcc_Execute(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref OutCtrl.CmdExec_cs);
       }
       else
       {
         // 64-bits library
-        Return = Tcc64Dll.Tcc_Execute(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref CmdExec);
+        Return = Tcc64Dll.Tcc_Execute(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref OutCtrl.CmdExec_cs);
       }
 
       // Freed only after the native call returns; a callback arriving after this would use a freed
@@ -176,8 +176,8 @@ namespace DnTcc
       gch.Free();
 
       // Sync
-      DnCmdExec.State = CmdExec.State;
-      DnCmdExec.CmdExit = CmdExec.CmdExit;
+      DnCmdExec.State = OutCtrl.CmdExec_cs.State;
+      DnCmdExec.CmdExit = OutCtrl.CmdExec_cs.CmdExit;
 
       // Return
       return (Return);
@@ -221,29 +221,29 @@ namespace DnTcc
       CmdExec.CmdExit = DnCmdExec.CmdExit;
 
       // C# TCC Control structure
-      OutCtrl.CmdExec_cs = CmdExec;
       OutCtrl.DnCmdExec = DnCmdExec;
       GCHandle gch = GCHandle.Alloc(OutCtrl, GCHandleType.Normal);
       CmdExec.Out_cs = GCHandle.ToIntPtr(gch);
       CmdExec.Ctrl_cs = GCHandle.ToIntPtr(gch);
+      OutCtrl.CmdExec_cs = CmdExec;
 
       // Execute
       if (IntPtr.Size == 4)
       {
         // 32-bits library
-        Return = TccDll.Tcc_ExecuteInfra(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref CmdExec);
+        Return = TccDll.Tcc_ExecuteInfra(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref OutCtrl.CmdExec_cs);
       }
       else
       {
         // 64-bits library
-        Return = Tcc64Dll.Tcc_ExecuteInfra(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref CmdExec);
+        Return = Tcc64Dll.Tcc_ExecuteInfra(Controller, CtrlInterface, JftProjectFolder, TckFrequency_kHz, HtmlReportFilename, ref OutCtrl.CmdExec_cs);
       }
 
       gch.Free();
 
       // Sync
-      DnCmdExec.State = CmdExec.State;
-      DnCmdExec.CmdExit = CmdExec.CmdExit;
+      DnCmdExec.State = OutCtrl.CmdExec_cs.State;
+      DnCmdExec.CmdExit = OutCtrl.CmdExec_cs.CmdExit;
 
       // Return
       return (Return);
@@ -312,29 +312,29 @@ namespace DnTcc
       CmdExec.CmdExit = DnCmdExec.CmdExit;
  
       // C# TCC Control structure
-      OutCtrl.CmdExec_cs = CmdExec;
       OutCtrl.DnCmdExec = DnCmdExec;
       GCHandle gch = GCHandle.Alloc(OutCtrl, GCHandleType.Normal);
       CmdExec.Out_cs = GCHandle.ToIntPtr(gch);
       CmdExec.Ctrl_cs = GCHandle.ToIntPtr(gch);
+      OutCtrl.CmdExec_cs = CmdExec;
 
       // Execute
       if (IntPtr.Size == 4)
       {
         // 32-bits library
-        Return = TccDll.Tcc_ExecuteEx(Controller, CtrlInterface, TckFrequency_kHz, Flags, HtmlReportFilename, ref CmdExec);
+        Return = TccDll.Tcc_ExecuteEx(Controller, CtrlInterface, TckFrequency_kHz, Flags, HtmlReportFilename, ref OutCtrl.CmdExec_cs);
       }
       else
       {
         // 64-bits library
-        Return = Tcc64Dll.Tcc_ExecuteEx(Controller, CtrlInterface, TckFrequency_kHz, Flags, HtmlReportFilename, ref CmdExec);
+        Return = Tcc64Dll.Tcc_ExecuteEx(Controller, CtrlInterface, TckFrequency_kHz, Flags, HtmlReportFilename, ref OutCtrl.CmdExec_cs);
       }
 
       gch.Free();
 
       // Sync
-      DnCmdExec.State = CmdExec.State;
-      DnCmdExec.CmdExit = CmdExec.CmdExit;
+      DnCmdExec.State = OutCtrl.CmdExec_cs.State;
+      DnCmdExec.CmdExit = OutCtrl.CmdExec_cs.CmdExit;
  
       // Return
       return (Return);
