@@ -141,19 +141,30 @@ namespace DnTcc.Tests
     }
 
     /// <summary>
-    /// A handler that sets CmdExit stops the run, sees the running State, and keeps its CmdExit.
+    /// In each run, a handler that sets CmdExit stops the run, sees the running State, and keeps its
+    /// CmdExit.
     /// </summary>
     [Fact]
-    public void CmdExitFromHandlerAbortsTheRun()
+    public void CmdExitFromHandlerAbortsEachRun()
     {
-      DNCMDEXEC DnCmdExec = NewExec(9);
-      List<DNCMDSTAT> States = new List<DNCMDSTAT>();
+      Func<DNCMDEXEC, int>[] Runs =
+      {
+        DnCmdExec => Tcc.DnTcc_Execute("CTRL1", "USB0", Folder, 1000, "", DnCmdExec),
+        DnCmdExec => Tcc.DnTcc_ExecuteInfra("CTRL1", "USB0", Folder, 1000, "", DnCmdExec),
+        DnCmdExec => Tcc.DnTcc_ExecuteEx("CTRL1", "USB0", 1000, 0, "", DnCmdExec),
+      };
 
-      DnCmdExec.Message = (Out, Msg) => { States.Add(DnCmdExec.State); DnCmdExec.CmdExit = 1; };
-      Assert.NotEqual(0, Tcc.DnTcc_Execute("CTRL1", "USB0", Folder, 1000, "", DnCmdExec));
+      foreach (Func<DNCMDEXEC, int> Run in Runs)
+      {
+        DNCMDEXEC DnCmdExec = NewExec(9);
+        List<DNCMDSTAT> States = new List<DNCMDSTAT>();
 
-      Assert.Equal(DNCMDSTAT.DNCMDSTAT_RUNNING, Assert.Single(States));
-      Assert.Equal((DNCMDSTAT.DNCMDSTAT_ABORTED, 1u), (DnCmdExec.State, DnCmdExec.CmdExit));
+        DnCmdExec.Message = (Out, Msg) => { States.Add(DnCmdExec.State); DnCmdExec.CmdExit = 1; };
+        Assert.NotEqual(0, Run(DnCmdExec));
+
+        Assert.Equal(DNCMDSTAT.DNCMDSTAT_RUNNING, Assert.Single(States));
+        Assert.Equal((DNCMDSTAT.DNCMDSTAT_ABORTED, 1u), (DnCmdExec.State, DnCmdExec.CmdExit));
+      }
     }
 
     /// <summary>

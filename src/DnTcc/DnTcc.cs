@@ -152,8 +152,8 @@ namespace DnTcc
 
       // C# TCC Control structure
       OutCtrl.DnCmdExec = DnCmdExec;
-      // A Normal handle keeps OutCtrl alive without pinning it; the native side only gets back the
-      // handle value, never the object's address.
+      // A Normal handle keeps OutCtrl alive without pinning it; Out_cs and Ctrl_cs carry only the
+      // handle value, and the native call gets OutCtrl.CmdExec_cs itself, pinned for the call.
       GCHandle gch = GCHandle.Alloc(OutCtrl, GCHandleType.Normal);
       CmdExec.Out_cs = GCHandle.ToIntPtr(gch);
       CmdExec.Ctrl_cs = GCHandle.ToIntPtr(gch);
